@@ -74,7 +74,7 @@ namespace TfsSdkDemo{
 				throw new System.IO.DirectoryNotFoundException (@"The path "+pathToMonitor+" doesn't exist!!");
 			} 
 			watcher.Filter = detectionFilter;
-			watcher.IncludeSubdirectories = false;
+			watcher.IncludeSubdirectories = monitorSubDirectories;
 			callback = onCallBackMethod;
 			// Every new instance starts with FileName, DirectoryName and LastWrite; use
 			// moniteringTypes to change that.
