@@ -42,18 +42,19 @@ namespace TfsSdkDemo.Tests{
 				events.Add (new Received () { info = param, thread = Thread.CurrentThread.Name });
 			}
 		}
-		public int count (TfsDemo.DetectionType kind, string path){
+		List<Received> reported (TfsDemo.DetectionType kind, string path){
 			lock (events) {
-				return events.Count (e => e.info.detectionType == kind && e.info.Path == path);
+				return events.Where (e => e.info.detectionType == kind && e.info.Path == path).ToList ();
 			}
+		}
+		public int count (TfsDemo.DetectionType kind, string path){
+			return reported (kind, path).Count;
 		}
 		public Received waitFor (TfsDemo.DetectionType kind, string path){
 			DateTime deadline = DateTime.Now.AddSeconds (10);
 			while (DateTime.Now < deadline) {
-				lock (events) {
-					Received found = events.FirstOrDefault (e => e.info.detectionType == kind && e.info.Path == path);
-					if (found != null) return found;
-				}
+				Received found = reported (kind, path).FirstOrDefault ();
+				if (found != null) return found;
 				Thread.Sleep (20);
 			}
 			throw new TimeoutException (kind + " was not reported for " + path);
