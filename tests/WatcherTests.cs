@@ -93,13 +93,12 @@ namespace TfsSdkDemo.Tests{
 			WatcherFixture.Received d = fixture.waitFor (TfsDemo.DetectionType.Deleted, renamed);
 
 			foreach (WatcherFixture.Received e in new[] { c, ch, r, d }) {
-				// With no backslash in a Linux path the file name is the whole path.
-				Assert.Equal (e.info.Path, e.info.fileName);
+				Assert.Equal (Path.GetFileName (e.info.Path), e.info.fileName);
 				Assert.Equal (Environment.UserName, e.info.userName);
 				Assert.StartsWith ("WorkerQueue", e.thread);
 			}
 			Assert.Equal (created, r.info.oldPath);
-			Assert.Equal (created, r.info.oldFileName);
+			Assert.Equal ("job.txt", r.info.oldFileName);
 		}
 
 		[Fact]

@@ -24,14 +24,14 @@ namespace TfsSdkDemo
         public void Send(string subject, string body, string[] recipients)
         {
 
-            SmtpClient client = new SmtpClient();
+            using SmtpClient client = new SmtpClient();
 
             // The sender address doubles as the login user name.
             client.Credentials = new System.Net.NetworkCredential(_from, _pwd);
             client.Host = _host;
             client.Port = _port; // important
             client.EnableSsl = _useSsl; //important
-            MailMessage msg = new MailMessage();
+            using MailMessage msg = new MailMessage();
 
             try
             {
@@ -66,13 +66,13 @@ namespace TfsSdkDemo
         public void SendWithAttachments(string subject, string body, string[] recipients, string[] attachments)
         {
 
-            SmtpClient client = new SmtpClient();
+            using SmtpClient client = new SmtpClient();
 
             client.Credentials = new System.Net.NetworkCredential(_from, _pwd);
             client.Host = _host;
             client.Port = _port; // important
             client.EnableSsl = _useSsl; //important
-            MailMessage msg = new MailMessage();
+            using MailMessage msg = new MailMessage();
 
             try
             {
@@ -93,8 +93,8 @@ namespace TfsSdkDemo
                 }
                 msg.DeliveryNotificationOptions = DeliveryNotificationOptions.OnFailure;
                 client.Send(msg);
-                // Releases the attachment files only after a successful send; when Send throws,
-                // this line is skipped.
+                // Releases the attachment files at once after a successful send; when Send throws,
+                // disposing msg releases them.
                 msg.Attachments.Dispose();
             }
             catch (System.Exception ex)

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Collections.Concurrent;
 using System.IO;
+using System.Runtime.CompilerServices;
 
 
 namespace TfsSdkDemo{
@@ -114,13 +115,14 @@ namespace TfsSdkDemo{
 		#region Debounce and event Logic
 		/// <summary>
 		/// Only the Changed handler consults this table; Created, Deleted and Renamed events are
-		/// never debounced. It is not locked, so calls from concurrent watcher threads share it
-		/// unguarded.
+		/// never debounced. debounce is synchronized, so concurrent watcher threads take turns
+		/// with it.
 		/// </summary>
 		Dictionary<String, DateTime> debounceDictionary = new Dictionary<String, DateTime> ();
 		/// <summary>
 		/// Returns true when the event for this path should be skipped.
 		/// </summary>
+		[MethodImpl (MethodImplOptions.Synchronized)]
 		bool debounce(String filePath){
 			DateTime dt;
 			bool value = debounceDictionary.TryGetValue (filePath, out dt);
@@ -154,10 +156,10 @@ namespace TfsSdkDemo{
 		#region Implement the event handlers for each kind of event:
 		void OnChanged (object source, FileSystemEventArgs e){
 			if (!debounce(e.FullPath)) {
-				// The file name is whatever follows the last backslash; with no backslash,
+				// The file name is whatever follows the last directory separator; with none,
 				// LastIndexOf gives -1 and the whole path is kept, since Substring(0) returns the
 				// full string.
-				int pathIndex = e.FullPath.LastIndexOf (@"\", e.FullPath.Length - 1);
+				int pathIndex = e.FullPath.LastIndexOf (Path.DirectorySeparatorChar, e.FullPath.Length - 1);
 				systemWorker.enqueue (new tfsVars () {
 					dateTime = DateTime.Now,
 					detectionType = DetectionType.Changed,
@@ -168,7 +170,7 @@ namespace TfsSdkDemo{
 			}
 		}
 		void OnCreated (object source, FileSystemEventArgs e){
-			int pathIndex = e.FullPath.LastIndexOf (@"\", e.FullPath.Length - 1);
+			int pathIndex = e.FullPath.LastIndexOf (Path.DirectorySeparatorChar, e.FullPath.Length - 1);
 			systemWorker.enqueue (new tfsVars () {
 				dateTime = DateTime.Now,
 				detectionType = DetectionType.Created,
@@ -178,8 +180,8 @@ namespace TfsSdkDemo{
 			});
 		}
 		void OnRenamed (object source, RenamedEventArgs e){
-			int pathIndex = e.FullPath.LastIndexOf (@"\", e.FullPath.Length - 1);
-			int oldPathIndex = e.OldFullPath.LastIndexOf (@"\", e.OldFullPath.Length - 1);
+			int pathIndex = e.FullPath.LastIndexOf (Path.DirectorySeparatorChar, e.FullPath.Length - 1);
+			int oldPathIndex = e.OldFullPath.LastIndexOf (Path.DirectorySeparatorChar, e.OldFullPath.Length - 1);
 			systemWorker.enqueue (new tfsVars (){
 				dateTime = DateTime.Now,
 				detectionType = DetectionType.Renamed,
@@ -190,7 +192,7 @@ namespace TfsSdkDemo{
 			});
 		}
 		void OnDeleted (object source, FileSystemEventArgs e){
-			int pathIndex = e.FullPath.LastIndexOf (@"\", e.FullPath.Length - 1);
+			int pathIndex = e.FullPath.LastIndexOf (Path.DirectorySeparatorChar, e.FullPath.Length - 1);
 			systemWorker.enqueue (new tfsVars () {
 				dateTime = DateTime.Now,
 				detectionType = DetectionType.Deleted,
