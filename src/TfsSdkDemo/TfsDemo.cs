@@ -125,8 +125,7 @@ namespace TfsSdkDemo{
 		[MethodImpl (MethodImplOptions.Synchronized)]
 		bool debounce(String filePath){
 			DateTime dt;
-			bool value = debounceDictionary.TryGetValue (filePath, out dt);
-			if (value) {
+			if (debounceDictionary.TryGetValue (filePath, out dt)) {
 		
 				// A repeat inside 999 ms is dropped but still refreshes the stored time, so a
 				// steady stream of changes less than a second apart keeps being suppressed until a
